@@ -11,6 +11,7 @@ namespace LimiarLauncher {
     /// These public fields share their names with JSON keys, and JavaScriptSerializer matches on
     /// those names, so renaming any field in these classes changes the expected data format.
     /// </summary>
+    public sealed class ReleaseChunk { public string sha256; public int size; public long offset; }
     public sealed class ReleaseFile { public string name; public string sha256; public long size; public string url; public ReleaseChunk[] chunks; }
     public sealed class Release { public int schema; public string chunking; public int build; public string version; public string server_url; public ReleaseFile[] files; }
     public sealed class Envelope { public string payload; public string signature; }
