@@ -25,7 +25,7 @@ namespace LimiarTests
         {
             string game = Game(1024 * 1024), root = Folder("root");
             await Update(root, game, 1, 0);
-            Installed installed = UpdateEngine.Json.Deserialize<Installed>(File.ReadAllText(Path.Combine(root, "installed.json")));
+            Installed installed = UpdateEngine.ReadInstalled(root);
             Assert.Equal(1, installed.build);
             Assert.Matches("^versions/1-[0-9a-f]{32}$", installed.directory);
             string directory = Path.Combine(root, installed.directory);

@@ -44,10 +44,10 @@ namespace UpdateServer
             release.files = UpdateEngine.Allowed.Select(name =>
             {
                 string path = Path.Combine(folder, name);
-                var file = new ReleaseFile { name = name, sha256 = UpdateEngine.Digest(path), size = new FileInfo(path).Length };
-                file.url = schema == 2 ? "/releases/" + build + "/" + file.sha256 + "/" + name : "/files/" + name;
+                var file = new ReleaseFile { name = name, sha256 = UpdateEngine.Digest(path), size = new FileInfo(path).Length, url = "/files/" + name };
                 if (schema == 2)
                 {
+                    file.url = "/releases/" + build + "/" + file.sha256 + "/" + name;
                     file.chunks = ChunkedUpdate.Index(path, Objects, CancellationToken.None).ToArray();
                 }
                 return file;
