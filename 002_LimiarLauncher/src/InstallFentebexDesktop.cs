@@ -1,11 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Http;
-using System.Windows;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography;
-using System.Windows.Threading;
-
 namespace LimiarLauncher {
     /// <summary>
     /// These public fields share their names with JSON keys, and JavaScriptSerializer matches on
