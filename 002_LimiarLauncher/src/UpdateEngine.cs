@@ -66,7 +66,7 @@ namespace LimiarLauncher
             {
                 throw new InvalidDataException("Versão inválida.");
             }
-            if (release.schema == 2 && release.chunking != "gear-v1-256k-1m-4m")
+            if (release.schema == 2 && release.chunking != ChunkedUpdate.Algorithm)
             {
                 throw new InvalidDataException("Formato de atualização incompatível.");
             }
@@ -100,7 +100,7 @@ namespace LimiarLauncher
                         // Chunks must tile the file from zero with no gap or overlap; sizes
                         // 4194304 and 1000 need offsets 0 and 4194304 and a file size of 4195304.
                         if (chunk == null || !ValidHash(chunk.sha256)
-                            || chunk.size < 1 || chunk.size > 4194304
+                            || chunk.size < 1 || chunk.size > ChunkedUpdate.Max
                             || chunk.offset != checkedBytes)
                         {
                             throw new InvalidDataException("Bloco de atualização inválido.");
